@@ -1,0 +1,12 @@
+using System.Collections.Concurrent;
+
+namespace IxtaTia.Services
+{
+    public enum LogLevel
+    {
+        Info,
+        Success,
+        Warning,
+        Error
+    }
+}

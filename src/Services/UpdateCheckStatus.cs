@@ -1,0 +1,13 @@
+using System.Net.Http;
+using System.Text.Json;
+
+namespace IxtaTia.Services
+{
+    public enum UpdateCheckStatus
+    {
+        UpdateAvailable,
+        UpToDate,
+        NoConnection,
+        Error
+    }
+}
