@@ -103,11 +103,11 @@ namespace IxtaTia
                     {
                         var updateService = new UpdateService();
                         var result = await updateService.CheckForUpdatesAsync();
-                        if (result.Status == UpdateStatus.Available)
+                        if (result.Status == UpdateCheckStatus.UpdateAvailable)
                         {
                             await Dispatcher.InvokeAsync(() =>
                             {
-                                var dialog = new UpdateDialog(isPreWarm: false);
+                                var dialog = new UpdateDialog(isStartupCheck: false);
                                 dialog.Show();
                             });
                         }
@@ -120,7 +120,7 @@ namespace IxtaTia
             }
             else
             {
-                var dialog = new UpdateDialog(isPreWarm: true);
+                var dialog = new UpdateDialog(isStartupCheck: true);
                 dialog.ShowDialog(); // Модальное ожидание ответа
 
                 if (dialog.ProceedToApp)

@@ -11,18 +11,6 @@ using Wpf.Ui.Controls;
 
 namespace IxtaTia.Services
 {
-    public enum CleanerCategoryType
-    {
-        UserTemp,
-        SystemTemp,
-        WindowsUpdateCache,
-        RecycleBin,
-        CrashDumpsAndLogs,
-        DirectXShaderCache,
-        ThumbnailCache,
-        GameLaunchersCache
-    }
-
     public class CleanerCategoryItem
     {
         public CleanerCategoryType CategoryType { get; set; }

@@ -10,13 +10,6 @@ using System.Threading.Tasks;
 
 namespace IxtaTia.Services
 {
-    public enum UpdateCheckStatus
-    {
-        UpToDate,         // Актуально
-        UpdateAvailable,  // Доступно обновление
-        NoConnection      // Ошибка подключения / лимит API
-    }
-
     public class UpdateCheckResult
     {
         public UpdateCheckStatus Status { get; set; }
