@@ -112,7 +112,7 @@ namespace IxtaTia.Services
             // Удаляем префикс GARTALIN, если он есть
             if (normalized.StartsWith("GARTALIN"))
             {
-                normalized = normalized.Substring(2);
+                normalized = normalized.Substring("GARTALIN".Length);
             }
 
             // Длина данных без префикса - ровно 12 символов

@@ -117,13 +117,16 @@ namespace IxtaTia.Services
             string code = ProfileCodeService.Encode(states);
 
             // Если код содержит 'L', заменим 'L' на '1' и 'I', проверим что Decode корректно их распознает.
-            if (code.Contains('L'))
+            // Замена только после префикса: в самом GARTALIN- буква 'L' есть всегда
+            string prefix = ProfileCodeService.CodePrefix;
+            string body = code.Substring(prefix.Length);
+            if (body.Contains('L'))
             {
-                string replacedWith1 = code.Replace('L', '1');
+                string replacedWith1 = prefix + body.Replace('L', '1');
                 var decoded1 = ProfileCodeService.Decode(replacedWith1);
                 if (!decoded1.Success) throw new Exception("TestSimilarCharAutoCorrection failed for '1' -> 'L': " + decoded1.ErrorMessage);
 
-                string replacedWithI = code.Replace('L', 'I');
+                string replacedWithI = prefix + body.Replace('L', 'I');
                 var decodedI = ProfileCodeService.Decode(replacedWithI);
                 if (!decodedI.Success) throw new Exception("TestSimilarCharAutoCorrection failed for 'I' -> 'L': " + decodedI.ErrorMessage);
             }
