@@ -232,7 +232,10 @@ namespace IxtaTia.Services
 
         public void Dispose()
         {
-            Stop();
+            // Только завершаем цикл: IsEnabled остается в настройках до следующего запуска
+            _cts?.Cancel();
+            _cts?.Dispose();
+            _cts = null;
         }
     }
 }

@@ -22,6 +22,8 @@ namespace IxtaTia.Tests
         {
             Environment.SetEnvironmentVariable("HOME", Path);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+            // Без существующей папки GetFolderPath на Linux вернет пустую строку
+            Directory.CreateDirectory(System.IO.Path.Combine(Path, ".local", "share"));
         }
 
         public void Dispose()
