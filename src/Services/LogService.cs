@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using IxtaTia.Helpers;
 
 namespace IxtaTia.Services
 {
@@ -53,14 +54,9 @@ namespace IxtaTia.Services
         {
             try
             {
-                string folder = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "IxtaTia");
-                Directory.CreateDirectory(folder);
-
                 lock (_fileLock)
                 {
-                    File.AppendAllText(Path.Combine(folder, "ixtatia.log"),
+                    File.AppendAllText(AppDataHelper.GetFilePath("ixtatia.log"),
                         $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{entry.Level}] {entry.Message}{Environment.NewLine}");
                 }
             }

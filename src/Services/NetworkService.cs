@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -219,14 +218,7 @@ namespace IxtaTia.Services
 
         private static string GetCachePath()
         {
-            string folder = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "IxtaTia");
-
-            if (!Directory.Exists(folder))
-                Directory.CreateDirectory(folder);
-
-            return Path.Combine(folder, "dns_benchmark.json");
+            return AppDataHelper.GetFilePath("dns_benchmark.json");
         }
 
         /// <summary>
@@ -295,14 +287,14 @@ namespace IxtaTia.Services
 
             if (preset.IsDhcp)
             {
-                result = await RunCommandAsync("netsh", $"interface ipv4 set dnsservers name=\"{adapterName}\" source=dhcp");
+                result = await CommandHelper.RunAsync("netsh", $"interface ipv4 set dnsservers name=\"{adapterName}\" source=dhcp", _log);
                 message = $"Адаптер «{adapterName}» получает DNS автоматически (DHCP).";
             }
             else
             {
-                result = await RunCommandAsync("netsh", $"interface ipv4 set dnsservers name=\"{adapterName}\" static {preset.PrimaryDns} primary validate=no");
+                result = await CommandHelper.RunAsync("netsh", $"interface ipv4 set dnsservers name=\"{adapterName}\" static {preset.PrimaryDns} primary validate=no", _log);
                 if (result.ExitCode == 0 && !string.IsNullOrWhiteSpace(preset.SecondaryDns))
-                    result = await RunCommandAsync("netsh", $"interface ipv4 add dnsservers name=\"{adapterName}\" {preset.SecondaryDns} index=2 validate=no");
+                    result = await CommandHelper.RunAsync("netsh", $"interface ipv4 add dnsservers name=\"{adapterName}\" {preset.SecondaryDns} index=2 validate=no", _log);
                 message = $"DNS «{preset.Name}» применен для адаптера «{adapterName}»: {preset.DnsServersText}.";
             }
 
@@ -313,44 +305,9 @@ namespace IxtaTia.Services
                 return new TweakResult { Success = false, Message = error };
             }
 
-            await RunCommandAsync("ipconfig", "/flushdns");
+            await CommandHelper.RunAsync("ipconfig", "/flushdns", _log);
             _log.LogSuccess($"[DNS] {message}");
             return new TweakResult { Success = true, Message = message };
-        }
-
-        /// <summary>
-        /// Запускает консольную команду скрыто и возвращает код выхода и вывод.
-        /// </summary>
-        private async Task<(int ExitCode, string Output)> RunCommandAsync(string fileName, string arguments)
-        {
-            _log.LogInfo($"[КОМАНДА] {fileName} {arguments}");
-            try
-            {
-                var psi = new ProcessStartInfo(fileName, arguments)
-                {
-                    CreateNoWindow = true,
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                    WindowStyle = ProcessWindowStyle.Hidden
-                };
-                using var process = Process.Start(psi);
-                if (process == null) return (-1, "Процесс не запущен");
-
-                var stdOut = process.StandardOutput.ReadToEndAsync();
-                var stdErr = process.StandardError.ReadToEndAsync();
-                await process.WaitForExitAsync();
-                string output = ((await stdOut) + (await stdErr)).Trim();
-
-                if (process.ExitCode != 0)
-                    _log.LogWarning($"[КОМАНДА] {fileName} завершилась с кодом {process.ExitCode}: {output}");
-                return (process.ExitCode, output);
-            }
-            catch (Exception ex)
-            {
-                _log.LogError($"[КОМАНДА] Ошибка запуска {fileName}: {ex.Message}");
-                return (-1, ex.Message);
-            }
         }
     }
 }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using IxtaTia.Helpers;
 
 namespace IxtaTia.Services
 {
@@ -40,14 +41,7 @@ namespace IxtaTia.Services
 
         private static string GetConfigPath()
         {
-            string folder = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "IxtaTia");
-
-            if (!Directory.Exists(folder))
-                Directory.CreateDirectory(folder);
-
-            return Path.Combine(folder, "ram_cleaner.json");
+            return AppDataHelper.GetFilePath("ram_cleaner.json");
         }
 
         /// <summary>

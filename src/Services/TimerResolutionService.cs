@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using IxtaTia.Helpers;
 
 namespace IxtaTia.Services
 {
@@ -64,14 +65,7 @@ namespace IxtaTia.Services
 
         private static string GetConfigPath()
         {
-            string folder = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "IxtaTia");
-
-            if (!Directory.Exists(folder))
-                Directory.CreateDirectory(folder);
-
-            return Path.Combine(folder, "timer_resolution.json");
+            return AppDataHelper.GetFilePath("timer_resolution.json");
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using IxtaTia.Helpers;
@@ -66,37 +65,21 @@ namespace IxtaTia.Services
         /// <summary>
         /// Запускает консольную команду скрыто и возвращает код выхода и вывод.
         /// </summary>
-        private async Task<(int ExitCode, string Output)> RunCommandAsync(string fileName, string arguments)
+        private Task<(int ExitCode, string Output)> RunCommandAsync(string fileName, string arguments) =>
+            CommandHelper.RunAsync(fileName, arguments, _log);
+
+        /// <summary>
+        /// Меняет тип запуска службы через sc config и журналирует результат с тегом [СЛУЖБА].
+        /// </summary>
+        private async Task<(int ExitCode, string Output)> ConfigureServiceAsync(string service, string startMode)
         {
-            _log.LogInfo($"[КОМАНДА] {fileName} {arguments}");
-            try
-            {
-                var psi = new ProcessStartInfo(fileName, arguments)
-                {
-                    CreateNoWindow = true,
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                    WindowStyle = ProcessWindowStyle.Hidden
-                };
-                using var process = Process.Start(psi);
-                if (process == null) return (-1, "Процесс не запущен");
-
-                var stdOut = process.StandardOutput.ReadToEndAsync();
-                var stdErr = process.StandardError.ReadToEndAsync();
-                await process.WaitForExitAsync();
-                string output = ((await stdOut) + (await stdErr)).Trim();
-
-                if (process.ExitCode != 0)
-                    _log.LogWarning($"[КОМАНДА] {fileName} завершилась с кодом {process.ExitCode}: {output}");
-                return (process.ExitCode, output);
-            }
-            catch (Exception ex)
-            {
-                _log.LogError($"[КОМАНДА] Ошибка запуска {fileName}: {ex.Message}");
-                return (-1, ex.Message);
-            }
+            var result = await RunCommandAsync("sc.exe", $"config {service} start= {startMode}");
+            _log.Log($"[СЛУЖБА] {service}: тип запуска {startMode}" + (result.ExitCode == 0 ? "" : $" — ошибка {result.ExitCode}: {result.Output}"),
+                result.ExitCode == 0 ? LogLevel.Info : LogLevel.Error);
+            return result;
         }
+
+        private static string CommandReason(int exitCode, string output) => $"код {exitCode}: {output}";
 
         /// <summary>
         /// Итог твика по результатам записей: журналирует и возвращает TweakResult.
