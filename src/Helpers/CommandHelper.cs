@@ -1,6 +1,6 @@
 using System;
 using System.Diagnostics;
-using System.Globalization;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 using IxtaTia.Services;
@@ -15,10 +15,13 @@ namespace IxtaTia.Helpers
         // Консольные утилиты Windows пишут в OEM-кодировке (cp866 на русской системе)
         private static readonly Encoding OemEncoding = GetOemEncoding();
 
+        [DllImport("kernel32.dll")]
+        private static extern uint GetOEMCP();
+
         private static Encoding GetOemEncoding()
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            return Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
+            return Encoding.GetEncoding((int)GetOEMCP());
         }
 
         /// <summary>

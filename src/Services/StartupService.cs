@@ -180,7 +180,7 @@ namespace IxtaTia.Services
         }
 
         /// <summary>
-        /// Путь к исполняемому файлу из командной строки: путь в кавычках или самый длинный префикс до ".exe".
+        /// Путь к исполняемому файлу из командной строки: путь в кавычках или префикс до первого ".exe" (как его находит Windows).
         /// </summary>
         private static string ParseExecutablePath(string command)
         {
@@ -191,7 +191,7 @@ namespace IxtaTia.Services
                 return end > 0 ? expanded.Substring(1, end - 1) : expanded.Trim('"');
             }
 
-            int exe = expanded.LastIndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+            int exe = expanded.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
             return exe >= 0 ? expanded.Substring(0, exe + 4) : expanded;
         }
 
