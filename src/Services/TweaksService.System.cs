@@ -14,10 +14,10 @@ namespace IxtaTia.Services
     public partial class TweaksService
     {
         /// <summary>
-        /// Значение реестра твика: Value пишет Apply, Default пишет Revert (null — по умолчанию значения нет, Revert его удаляет).
+        /// Значение реестра твика: Value пишет Apply, Default пишет Revert (null — значения нет: Apply/Revert его удаляют).
         /// int пишется как REG_DWORD, string — как REG_SZ.
         /// </summary>
-        private readonly record struct RegSetting(RegistryHive Hive, string Key, string Name, object Value, object? Default);
+        private readonly record struct RegSetting(RegistryHive Hive, string Key, string Name, object? Value, object? Default);
 
         private const RegistryHive HKCU = RegistryHive.CurrentUser;
         private const RegistryHive HKLM = RegistryHive.LocalMachine;
@@ -566,7 +566,7 @@ namespace IxtaTia.Services
         /// Твик включен, если все значения Apply на месте (отсутствующее значение — состояние Windows по умолчанию).
         /// </summary>
         private static bool IsApplied(RegSetting[] settings) =>
-            settings.All(s => RegistryHelper.GetValue(s.Hive, s.Key, s.Name)?.ToString() == s.Value.ToString());
+            settings.All(s => RegistryHelper.GetValue(s.Hive, s.Key, s.Name)?.ToString() == s.Value?.ToString());
 
         private bool WriteSettings(RegSetting[] settings, bool apply) =>
             settings.All(s => (apply ? s.Value : s.Default) switch
