@@ -1,27 +1,28 @@
 using System;
-using Microsoft.Win32;
+using System.IO;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using IxtaTia.Helpers;
 using IxtaTia.Services;
 
 namespace IxtaTia.Services
 {
+    /// <summary>
+    /// Автозагрузка через задачу планировщика "IxtaTia" при входе пользователя: программе нужны права администратора,
+    /// а такую программу Windows не запускает из ключа Run или папки автозагрузки.
+    /// </summary>
     public static class AutorunHelper
     {
-        private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
         private const string AppName = "IxtaTia";
 
         /// <summary>
-        /// Проверяет, зарегистрировано ли приложение в автозагрузке реестра.
+        /// Проверяет, есть ли задача автозагрузки в планировщике.
         /// </summary>
         public static bool IsInStartup()
         {
             try
             {
-                using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-                using var key = baseKey.OpenSubKey(RunKeyPath, false);
-                if (key == null) return false;
-
-                var val = key.GetValue(AppName) as string;
-                return !string.IsNullOrEmpty(val);
+                return RunSchtasks($"/Query /TN \"{AppName}\"").ExitCode == 0;
             }
             catch (Exception ex)
             {
@@ -31,7 +32,8 @@ namespace IxtaTia.Services
         }
 
         /// <summary>
-        /// Добавляет приложение в автозагрузку Windows с указанными аргументами запуска.
+        /// Создает (или заменяет) задачу планировщика: запуск при входе текущего пользователя с наивысшими правами,
+        /// в том числе от батареи и без ограничения времени работы, с указанными аргументами запуска.
         /// </summary>
         /// <param name="withTray">Запускать сразу в трей.</param>
         /// <param name="autoTimer05">Автоматически стартовать таймер 0.5 мс.</param>
@@ -41,10 +43,6 @@ namespace IxtaTia.Services
             {
                 string? exePath = Environment.ProcessPath;
                 if (string.IsNullOrEmpty(exePath)) return false;
-
-                using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-                using var key = baseKey.OpenSubKey(RunKeyPath, true);
-                if (key == null) return false;
 
                 // Собираем аргументы командной строки
                 string args = "";
@@ -58,8 +56,38 @@ namespace IxtaTia.Services
                 }
 
                 string runCommand = $"\"{exePath}\"{args}";
-                key.SetValue(AppName, runCommand, RegistryValueKind.String);
-                
+                string user = $"{Environment.UserDomainName}\\{Environment.UserName}";
+                XNamespace ns = "http://schemas.microsoft.com/windows/2004/02/mit/task";
+                var task = new XElement(ns + "Task", new XAttribute("version", "1.2"),
+                    new XElement(ns + "Triggers", new XElement(ns + "LogonTrigger", new XElement(ns + "UserId", user))),
+                    new XElement(ns + "Principals", new XElement(ns + "Principal", new XAttribute("id", "Author"),
+                        new XElement(ns + "UserId", user),
+                        new XElement(ns + "LogonType", "InteractiveToken"),
+                        new XElement(ns + "RunLevel", "HighestAvailable"))),
+                    new XElement(ns + "Settings",
+                        new XElement(ns + "DisallowStartIfOnBatteries", false),
+                        new XElement(ns + "StopIfGoingOnBatteries", false),
+                        new XElement(ns + "ExecutionTimeLimit", "PT0S")),
+                    new XElement(ns + "Actions", new XAttribute("Context", "Author"),
+                        new XElement(ns + "Exec", new XElement(ns + "Command", $"\"{exePath}\""), new XElement(ns + "Arguments", args.Trim()))));
+
+                // schtasks читает описание задачи только из файла
+                string xmlPath = Path.Combine(Path.GetTempPath(), $"{AppName}_task.xml");
+                new XDocument(new XDeclaration("1.0", "UTF-16", null), task).Save(xmlPath);
+                try
+                {
+                    var (code, output) = RunSchtasks($"/Create /TN \"{AppName}\" /XML \"{xmlPath}\" /F");
+                    if (code != 0)
+                    {
+                        LogService.Default.LogError($"[Автозапуск] Ошибка добавления в автозагрузку: {output}");
+                        return false;
+                    }
+                }
+                finally
+                {
+                    File.Delete(xmlPath);
+                }
+
                 LogService.Default.LogSuccess($"[Автозапуск] Приложение добавлено в автозагрузку Windows ({runCommand}).");
                 return true;
             }
@@ -71,17 +99,18 @@ namespace IxtaTia.Services
         }
 
         /// <summary>
-        /// Удаляет приложение из автозагрузки Windows.
+        /// Удаляет задачу автозагрузки из планировщика.
         /// </summary>
         public static bool RemoveFromStartup()
         {
             try
             {
-                using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-                using var key = baseKey.OpenSubKey(RunKeyPath, true);
-                if (key == null) return false;
-
-                key.DeleteValue(AppName, false);
+                var (code, output) = RunSchtasks($"/Delete /TN \"{AppName}\" /F");
+                if (code != 0)
+                {
+                    LogService.Default.LogError($"[Автозапуск] Ошибка удаления из автозагрузки: {output}");
+                    return false;
+                }
                 LogService.Default.LogSuccess("[Автозапуск] Приложение удалено из автозагрузки Windows.");
                 return true;
             }
@@ -91,5 +120,9 @@ namespace IxtaTia.Services
                 return false;
             }
         }
+
+        // Методы вызываются из UI-потока: ждем команду в пуле потоков, иначе await в RunAsync вернулся бы в занятый UI-поток
+        private static (int ExitCode, string Output) RunSchtasks(string arguments) =>
+            Task.Run(() => CommandHelper.RunAsync("schtasks.exe", arguments, LogService.Default)).GetAwaiter().GetResult();
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Management;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 
 namespace IxtaTia.Services
@@ -42,6 +43,57 @@ namespace IxtaTia.Services
     public class SystemInfoService
     {
         private const double Gb = 1024.0 * 1024 * 1024;
+        private const int KMTQAITYPE_ADAPTERPERFDATA = 62;
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct D3DKMT_ENUMADAPTERS2
+        {
+            public uint NumAdapters;
+            public IntPtr pAdapters; // Массив D3DKMT_ADAPTERINFO
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct D3DKMT_ADAPTERINFO
+        {
+            public uint hAdapter;
+            public uint AdapterLuidLowPart;
+            public int AdapterLuidHighPart;
+            public uint NumOfSources;
+            public int bPrecisePresentRegionsPreferred;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct D3DKMT_QUERYADAPTERINFO
+        {
+            public uint hAdapter;
+            public int Type;
+            public IntPtr pPrivateDriverData;
+            public uint PrivateDriverDataSize;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct D3DKMT_ADAPTER_PERFDATA
+        {
+            public uint PhysicalAdapterIndex;
+            public ulong MemoryFrequency;
+            public ulong MaxMemoryFrequency;
+            public ulong MaxMemoryFrequencyOC;
+            public ulong MemoryBandwidth;
+            public ulong PCIEBandwidth;
+            public uint FanRPM;
+            public uint Power;
+            public uint Temperature; // Десятые доли °C
+            public byte PowerStateOverride;
+        }
+
+        [DllImport("gdi32.dll")]
+        private static extern int D3DKMTEnumAdapters2(ref D3DKMT_ENUMADAPTERS2 enumAdapters);
+
+        [DllImport("gdi32.dll")]
+        private static extern int D3DKMTQueryAdapterInfo(ref D3DKMT_QUERYADAPTERINFO queryAdapterInfo);
+
+        [DllImport("gdi32.dll")]
+        private static extern int D3DKMTCloseAdapter(ref uint closeAdapter); // D3DKMT_CLOSEADAPTER: только hAdapter
 
         // Счетчики "GPU Engine" по экземплярам: NextValue считает разницу с прошлым замером, поэтому храним их между вызовами
         private readonly Dictionary<string, PerformanceCounter> _gpuCounters = new();
@@ -60,7 +112,7 @@ namespace IxtaTia.Services
                 RamUsedGb = used / Gb,
                 RamTotalGb = total / Gb,
                 GpuPercent = GetGpuPercent(),
-                GpuTemperature = 0 // Windows не отдает температуру GPU через WMI
+                GpuTemperature = GetGpuTemperature()
             };
         }
 
@@ -102,6 +154,55 @@ namespace IxtaTia.Services
             catch
             {
                 return 0; // Нет категории "GPU Engine" или экземпляр исчез между замерами
+            }
+        }
+
+        /// <summary>
+        /// Температура GPU, как в диспетчере задач: данные производительности адаптера от видеодрайвера
+        /// (Windows 10 2004+, драйверы WDDM 2.7). Самая высокая по адаптерам в °C; 0 — ни один адаптер ее не отдает.
+        /// </summary>
+        private static int GetGpuTemperature()
+        {
+            var adapters = new D3DKMT_ENUMADAPTERS2();
+            IntPtr perfData = IntPtr.Zero;
+            try
+            {
+                // Первый вызов с пустым указателем возвращает число адаптеров, второй — сами адаптеры с открытыми дескрипторами
+                if (D3DKMTEnumAdapters2(ref adapters) != 0 || adapters.NumAdapters == 0) return 0;
+                int infoSize = Marshal.SizeOf<D3DKMT_ADAPTERINFO>();
+                adapters.pAdapters = Marshal.AllocHGlobal(infoSize * (int)adapters.NumAdapters);
+                if (D3DKMTEnumAdapters2(ref adapters) != 0) return 0;
+
+                int perfSize = Marshal.SizeOf<D3DKMT_ADAPTER_PERFDATA>();
+                perfData = Marshal.AllocHGlobal(perfSize);
+                int maxCelsius = 0;
+                for (int i = 0; i < adapters.NumAdapters; i++)
+                {
+                    var info = Marshal.PtrToStructure<D3DKMT_ADAPTERINFO>(adapters.pAdapters + i * infoSize);
+                    Marshal.StructureToPtr(new D3DKMT_ADAPTER_PERFDATA(), perfData, false); // PhysicalAdapterIndex = 0
+                    var query = new D3DKMT_QUERYADAPTERINFO
+                    {
+                        hAdapter = info.hAdapter,
+                        Type = KMTQAITYPE_ADAPTERPERFDATA,
+                        pPrivateDriverData = perfData,
+                        PrivateDriverDataSize = (uint)perfSize
+                    };
+
+                    // Ненулевой статус или температура 0 — адаптер ее не отдает
+                    if (D3DKMTQueryAdapterInfo(ref query) == 0)
+                        maxCelsius = Math.Max(maxCelsius, (int)Math.Round(Marshal.PtrToStructure<D3DKMT_ADAPTER_PERFDATA>(perfData).Temperature / 10.0));
+                    D3DKMTCloseAdapter(ref info.hAdapter);
+                }
+                return maxCelsius;
+            }
+            catch
+            {
+                return 0; // В gdi32 нет D3DKMTEnumAdapters2 (Windows до 10)
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(adapters.pAdapters);
+                Marshal.FreeHGlobal(perfData);
             }
         }
 

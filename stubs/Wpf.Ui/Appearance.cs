@@ -26,7 +26,8 @@ namespace Wpf.Ui.Appearance
 
         /// <summary>
         /// Кладет в ресурсы приложения акцентные кисти, построенные от systemAccent, и кисти темной темы,
-        /// если приложение не задало их само. systemGlassColor заменой не используется.
+        /// если приложение не задало их само, и подключает темные стили стандартных элементов (Themes/Controls.xaml).
+        /// systemGlassColor заменой не используется.
         /// </summary>
         public static void Apply(Color systemAccent, ApplicationTheme applicationTheme = ApplicationTheme.Dark, bool systemGlassColor = false)
         {
@@ -38,6 +39,7 @@ namespace Wpf.Ui.Appearance
                 if (app.TryFindResource(key) == null)
                     app.Resources[key] = CreateBrush(color);
             }
+            app.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new System.Uri("pack://application:,,,/Wpf.Ui;component/Themes/Controls.xaml") });
 
             // Текст акцентом на темном фоне осветляем, чтобы читался
             var accentText = Mix(systemAccent, Colors.White, 0.45);

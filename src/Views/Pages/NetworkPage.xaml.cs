@@ -21,6 +21,7 @@ public partial class NetworkPage : Page
     private NetworkAdapterItem _selectedAdapter;
     private bool _isTestingPing;
     private bool _isLoadingTweaks = false;
+    private int _tweaksLoadDepth; // Сколько загрузок состояния твиков еще идет: пока хоть одна идет, флаг не снимается
 
     public NetworkPage()
     {
@@ -339,6 +340,7 @@ public partial class NetworkPage : Page
     // ==========================================
     private async Task LoadNetworkTweaksStateAsync()
     {
+        _tweaksLoadDepth++;
         _isLoadingTweaks = true;
         try
         {
@@ -359,13 +361,13 @@ public partial class NetworkPage : Page
         }
         finally
         {
-            _isLoadingTweaks = false;
+            _isLoadingTweaks = --_tweaksLoadDepth > 0;
         }
     }
 
     private async Task LoadAdapterSpecificTweaksStateAsync()
     {
-        bool prevLoading = _isLoadingTweaks;
+        _tweaksLoadDepth++;
         _isLoadingTweaks = true;
         try
         {
@@ -384,7 +386,7 @@ public partial class NetworkPage : Page
         }
         finally
         {
-            _isLoadingTweaks = prevLoading;
+            _isLoadingTweaks = --_tweaksLoadDepth > 0;
         }
     }
 
@@ -459,7 +461,7 @@ public partial class NetworkPage : Page
             {
                 _isLoadingTweaks = true;
                 ts.IsChecked = !isChecked; // revert UI
-                _isLoadingTweaks = false;
+                _isLoadingTweaks = _tweaksLoadDepth > 0;
 
                 var msg = new MessageBox
                 {
@@ -475,7 +477,7 @@ public partial class NetworkPage : Page
             _logService.LogError($"[Сеть] Ошибка применения сетевого параметра: {ex.Message}");
             _isLoadingTweaks = true;
             ts.IsChecked = !isChecked; // revert UI
-            _isLoadingTweaks = false;
+            _isLoadingTweaks = _tweaksLoadDepth > 0;
 
             var errorMsg = new MessageBox
             {
