@@ -1015,11 +1015,12 @@ namespace IxtaTia.Services
 
             string output = await process.StandardOutput.ReadToEndAsync();
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            await process.WaitForExitAsync(cts.Token);
+            try { await process.WaitForExitAsync(cts.Token); }
+            catch (OperationCanceledException) { process.Kill(true); throw; } // Не оставляем PowerShell работать после таймаута
             return output;
         }
 
-        private static async Task<(List<string> Logs, List<string> Errors, string Status, int ExitCode)> ExecutePowerShellWithLiveProgressAsync(string script, Action<string>? onLogMessage = null)
+        private static async Task<(List<string> Logs, List<string> Errors, string Status, int ExitCode)> ExecutePowerShellWithLiveProgressAsync(string script, Action<string>? onLogMessage = null, int timeoutSeconds = 60)
         {
             var logs = new List<string>();
             var errors = new List<string>();
@@ -1058,7 +1059,7 @@ namespace IxtaTia.Services
                 else if (line.StartsWith("MZ_ERR:"))
                 {
                     string err = line.Substring("MZ_ERR:".Length).Trim();
-                    errors.Add(err);
+                    lock (errors) errors.Add(err); // stdout и stderr приходят из разных потоков
                 }
                 else
                 {
@@ -1071,15 +1072,16 @@ namespace IxtaTia.Services
             {
                 if (string.IsNullOrWhiteSpace(e.Data)) return;
                 string err = e.Data.Trim();
-                errors.Add(err);
+                lock (errors) errors.Add(err);
             };
 
             process.Start();
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
 
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-            await process.WaitForExitAsync(cts.Token);
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds));
+            try { await process.WaitForExitAsync(cts.Token); }
+            catch (OperationCanceledException) { process.Kill(true); throw; }
 
             return (logs, errors, status, process.ExitCode);
         }
@@ -1278,7 +1280,7 @@ namespace IxtaTia.Services
                 sb.AppendLine("    Write-Output 'MZ_STATUS:STILL_PRESENT'");
                 sb.AppendLine("}");
 
-                var result_pwsh = await ExecutePowerShellWithLiveProgressAsync(sb.ToString(), msg => Report(msg));
+                var result_pwsh = await ExecutePowerShellWithLiveProgressAsync(sb.ToString(), msg => Report(msg), timeoutSeconds: 600); // setup.exe, takeown /r и icacls /t идут минутами
                 var psErrors = result_pwsh.Errors;
                 var status = result_pwsh.Status;
 

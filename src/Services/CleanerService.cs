@@ -70,6 +70,9 @@ namespace IxtaTia.Services
 
         private readonly ILogService _log;
 
+        // Обход всех подпапок: закрытые пропускаются, а не обрывают перечисление; скрытые и системные файлы не пропускаем
+        private static readonly EnumerationOptions AllDirectoriesOptions = new() { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 };
+
         public CleanerService(ILogService logService)
         {
             _log = logService;
@@ -242,7 +245,7 @@ namespace IxtaTia.Services
             {
                 // Поддерживаем wildcard-паттерны не только для поиска по расширению файла (*.dmp), но и 
                 // для поиска файлов по определенному префиксу имени файла (например thumbcache_*.db)
-                var files = Directory.EnumerateFiles(path, pattern, SearchOption.AllDirectories);
+                var files = Directory.EnumerateFiles(path, pattern, AllDirectoriesOptions);
 
                 foreach (var file in files)
                 {
@@ -338,7 +341,9 @@ namespace IxtaTia.Services
                             try
                             {
                                 _log.Log("           Очистка корзины Windows...", LogLevel.Info);
-                                SHEmptyRecycleBin(IntPtr.Zero, null, SHERB_NOCONFIRMATION | SHERB_NOPROGRESSUI | SHERB_NOSOUND);
+                                uint hr = SHEmptyRecycleBin(IntPtr.Zero, null, SHERB_NOCONFIRMATION | SHERB_NOPROGRESSUI | SHERB_NOSOUND);
+                                // Пустая корзина отвечает E_UNEXPECTED — это не сбой
+                                if (cat.FileCount > 0) Marshal.ThrowExceptionForHR((int)hr);
                                 freedInCat = cat.TotalBytes;
                                 deletedCount = cat.FileCount;
                                 _log.Log("           Корзина очищена (" + CleanerHelper.FormatBytes(freedInCat) + ")", LogLevel.Success);
@@ -536,7 +541,7 @@ namespace IxtaTia.Services
                 string[] files;
                 try
                 {
-                    files = Directory.GetFiles(path, pattern, SearchOption.AllDirectories);
+                    files = Directory.GetFiles(path, pattern, AllDirectoriesOptions);
                 }
                 catch (UnauthorizedAccessException)
                 {
@@ -608,8 +613,8 @@ namespace IxtaTia.Services
                     _log.Log($"           [ИНФО] Ещё {failed - 3} файлов пропущено (активно используются системой/видеодрайвером)", LogLevel.Info);
                 }
 
-                // Пытаемся удалить поддиректории
-                try
+                // Пытаемся удалить поддиректории (только при полной очистке: с маской файлов чужие папки не трогаем)
+                if (pattern == "*") try
                 {
                     var subdirs = Directory.GetDirectories(path, "*", SearchOption.TopDirectoryOnly);
                     foreach (var sub in subdirs)

@@ -86,7 +86,8 @@ namespace IxtaTia.Services
             // Полный пакет из 7 байт для Base32-кодирования
             byte[] packet = new byte[7];
             Array.Copy(header, 0, packet, 0, 6);
-            packet[6] = crc;
+            // Биты ext4 подмешиваются в старшие биты CRC: опечатка в последнем символе тоже видна, а коды без этих твиков не меняются
+            packet[6] = (byte)(crc ^ (ext4 << 4));
 
             string encodedStr = Base32Encode60(packet, ext4);
 
@@ -141,8 +142,8 @@ namespace IxtaTia.Services
             Array.Copy(packet, 0, header, 0, 6);
             byte receivedCrc = packet[6];
 
-            // Проверяем CRC-8
-            byte calculatedCrc = ComputeCrc8(header);
+            // Проверяем CRC-8 (вместе с битами ext4)
+            byte calculatedCrc = (byte)(ComputeCrc8(header) ^ (ext4 << 4));
             if (calculatedCrc != receivedCrc)
             {
                 result.ErrorMessage = "Неверный или поврежденный код конфигурации (контрольная сумма не совпадает).";

@@ -74,7 +74,8 @@ namespace IxtaTia.Services
             SettingsChanged?.Invoke(Settings);
             StatusUpdated?.Invoke(Settings.LastStatus);
 
-            _timerTask = Task.Run(() => RunTimerLoopAsync(_cts.Token));
+            var token = _cts.Token; // Цикл получает токен своего запуска, а не поле, которое успеют заменить
+            _timerTask = Task.Run(() => RunTimerLoopAsync(token));
             _log.LogSuccess($"[RamAutoCleaner] Умная автоочистка запущена (Интервал: {Settings.IntervalMinutes} мин, Порог: < {Settings.ThresholdGb} ГБ).");
         }
 

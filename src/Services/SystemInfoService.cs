@@ -144,8 +144,8 @@ namespace IxtaTia.Services
                     else
                     {
                         counter = new PerformanceCounter("GPU Engine", "Utilization Percentage", name, true);
+                        _gpuCounters[name] = counter; // Сразу в словарь: если экземпляр исчез, счетчик освободится как устаревший
                         counter.NextValue(); // Первый замер всегда 0
-                        _gpuCounters[name] = counter;
                     }
                 }
 
@@ -216,7 +216,8 @@ namespace IxtaTia.Services
             {
                 using var searcher = new ManagementObjectSearcher(@"root\WMI", "SELECT CurrentTemperature FROM MSAcpi_ThermalZoneTemperature");
                 double maxCelsius = 0;
-                foreach (ManagementObject obj in searcher.Get())
+                using var results = searcher.Get();
+                foreach (ManagementObject obj in results)
                 {
                     using (obj)
                     {
@@ -268,7 +269,8 @@ namespace IxtaTia.Services
         private static List<ManagementBaseObject> Query(string wql)
         {
             using var searcher = new ManagementObjectSearcher(wql);
-            return searcher.Get().Cast<ManagementBaseObject>().ToList();
+            using var results = searcher.Get();
+            return results.Cast<ManagementBaseObject>().ToList();
         }
     }
 }

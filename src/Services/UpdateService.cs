@@ -71,6 +71,7 @@ namespace IxtaTia.Services
                 {
                     response = await _httpClient.GetAsync(ApiUrl, timeoutCts.Token);
                 }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (HttpRequestException)
                 {
                     result.Status = UpdateCheckStatus.NoConnection;
@@ -91,6 +92,7 @@ namespace IxtaTia.Services
                     return result;
                 }
 
+                using var responseScope = response;
                 if (response.StatusCode == HttpStatusCode.NotFound)
                 {
                     // 404 — репозиторий или релизы не найдены, формально считаем, что обновлений нет
@@ -134,7 +136,7 @@ namespace IxtaTia.Services
                             break;
                         }
 
-                        if (name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) && string.IsNullOrEmpty(assetName))
+                        if (name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) && !assetName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
                         {
                             downloadUrl = url; assetName = name; assetSize = size;
                         }
@@ -184,6 +186,7 @@ namespace IxtaTia.Services
 
                 return result;
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
                 LogService.LogError(ex);
@@ -250,7 +253,7 @@ namespace IxtaTia.Services
 
         /// <summary>
         /// Создаёт bat-скрипт, который после закрытия приложения заменяет текущий EXE файл
-        /// скачанным обновлением и перезапускает приложение.
+        /// скачанным обновлением и перезапускает приложение (после 30 неудачных попыток замены — прежнюю версию).
         /// </summary>
         public static void ApplyUpdateAndRestart(string downloadedFilePath)
         {
@@ -290,9 +293,11 @@ namespace IxtaTia.Services
                     batContent = $@"@echo off
 chcp 65001 >nul
 timeout /t 1 /nobreak >nul
+set tries=0
 :retry
 powershell -NoProfile -Command ""Expand-Archive -LiteralPath '{psSource}' -DestinationPath '{psTarget}' -Force"" >nul 2>&1
-if errorlevel 1 (
+if errorlevel 1 if %tries% lss 30 (
+    set /a tries+=1
     timeout /t 1 /nobreak >nul
     goto retry
 )
@@ -307,9 +312,11 @@ start """" ""{batExe}""
                     batContent = $@"@echo off
 chcp 65001 >nul
 timeout /t 1 /nobreak >nul
+set tries=0
 :retry
 copy /y ""{batSource}"" ""{batExe}"" >nul 2>&1
-if errorlevel 1 (
+if errorlevel 1 if %tries% lss 30 (
+    set /a tries+=1
     timeout /t 1 /nobreak >nul
     goto retry
 )

@@ -41,6 +41,29 @@ namespace IxtaTia.Tests
         }
 
         [Fact]
+        public async Task CleanAsyncWithFilePatternKeepsOtherFilesAndSubfolders()
+        {
+            using var home = new TempHome();
+            // На Linux Microsoft\Windows\Explorer — одна папка с обратными слешами в имени
+            string explorer = Path.Combine(home.LocalAppData, "Microsoft\\Windows\\Explorer");
+            string other = Path.Combine(explorer, "other");
+            Directory.CreateDirectory(other);
+            File.WriteAllBytes(Path.Combine(explorer, "thumbcache_256.db"), new byte[1200]);
+            File.WriteAllBytes(Path.Combine(explorer, "iconcache_16.db"), new byte[50]);
+            File.WriteAllBytes(Path.Combine(other, "keep.txt"), new byte[70]);
+
+            long freed = await new CleanerService(new LogService()).CleanAsync(new[]
+            {
+                new CleanerCategoryItem { CategoryType = CleanerCategoryType.ThumbnailCache, Title = "Эскизы", IsSelected = true }
+            });
+
+            Assert.Equal(1200, freed);
+            Assert.False(File.Exists(Path.Combine(explorer, "thumbcache_256.db")));
+            Assert.True(File.Exists(Path.Combine(explorer, "iconcache_16.db")));
+            Assert.True(File.Exists(Path.Combine(other, "keep.txt")));
+        }
+
+        [Fact]
         public async Task CleanShaderCacheAsyncEmptiesD3DSCache()
         {
             using var home = new TempHome();

@@ -609,12 +609,13 @@ namespace IxtaTia.Views.Pages
 
             var code = ProfileCodeService.Encode(tweakStates, 1);
             _logService.LogSuccess($"[Профиль] Конфигурация твиков экспортирована в код {code}.");
-            try { Clipboard.SetText(code); } catch (Exception ex) { LogService.LogError(ex); }
+            bool copied = true;
+            try { Clipboard.SetText(code); } catch (Exception ex) { copied = false; LogService.LogError(ex); }
 
             var dialog = new WpfMessageBox
             {
                 Title = "Экспорт конфигурации",
-                Content = $"Код {code} скопирован в буфер обмена.",
+                Content = copied ? $"Код {code} скопирован в буфер обмена." : $"Не удалось скопировать код в буфер обмена. Запишите его: {code}",
                 CloseButtonText = "OK"
             };
             await dialog.ShowDialogAsync();

@@ -50,6 +50,7 @@ namespace IxtaTia.Views.Pages
 
             await LoadSystemInfoAsync();
             await UpdateMonitoringAsync();
+            if (!IsLoaded) { OnUnloaded(sender, e); return; } // Страницу закрыли во время инициализации: счетчик освобождаем, таймер не запускаем
 
             if (_monitoringTimer == null)
             {
