@@ -7,13 +7,13 @@ namespace IxtaTia.Services
 {
     public interface IBloatwareService
     {
-        /// <summary>Liste alle in den Zusatz-Apps katalogisierten installierbaren Pakete auf</summary>
+        /// <summary>Возвращает установленные приложения из каталога и прочие найденные пакеты</summary>
         Task<List<BloatwareAppInfo>> GetInstalledBloatwareAppsAsync();
         
-        /// <summary>Deinstalliert ein einzelnes Bloatware-Paket silent für den Benutzer oder das System</summary>
+        /// <summary>Тихо удаляет один пакет для пользователя или для всей системы</summary>
         Task<bool> UninstallSingleAppAsync(BloatwareAppInfo app, bool removeProvisioned);
         
-        /// <summary>Führt den mehrstufigen Deinstallationsvorgang aus und sendet Fortschrittsmeldungen</summary>
+        /// <summary>Пошагово удаляет приложения и сообщает о ходе удаления</summary>
         Task<BloatwareUninstallResult> UninstallAppsAsync(IEnumerable<BloatwareAppInfo> apps, bool removeProvisioned, IProgress<BloatwareProgressUpdate>? progress = null);
     }
 }

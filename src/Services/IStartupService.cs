@@ -7,22 +7,22 @@ namespace IxtaTia.Services
     public interface IStartupService
     {
         /// <summary>
-        /// Holt alle Autostart-Programme
+        /// Возвращает все записи автозагрузки
         /// </summary>
         Task<List<StartupEntry>> GetStartupEntriesAsync();
         
         /// <summary>
-        /// Schaltet ein Autostart-Programm an oder aus
+        /// Включает или отключает запись автозагрузки
         /// </summary>
         Task<bool> ToggleEntryAsync(StartupEntry entry, bool enable);
         
         /// <summary>
-        /// Löscht einen Autostart-Eintrag vollständig
+        /// Полностью удаляет запись автозагрузки
         /// </summary>
         Task<bool> DeleteEntryAsync(StartupEntry entry);
         
         /// <summary>
-        /// Öffnet den Speicherort der Exe im Explorer
+        /// Открывает расположение exe-файла в Проводнике
         /// </summary>
         void OpenFileLocation(StartupEntry entry);
     }
