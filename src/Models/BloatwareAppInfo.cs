@@ -15,7 +15,7 @@ namespace IxtaTia.Models
 
     public class BloatwareAppInfo : INotifyPropertyChanged
     {
-        public string Id { get; set; } = string.Empty;              // Например: com.microsoft.solitaire
+        public string Id { get; set; } = string.Empty;              // Например: Solitaire
         public string Name { get; set; } = string.Empty;            // Например: Microsoft Solitaire Collection
         public string PackageNamePattern { get; set; } = string.Empty; // Например: Microsoft.MicrosoftSolitaireCollection
         public string PackageFullName { get; set; } = string.Empty; // Полное имя пакета Appx, если известно (например, Microsoft.MicrosoftSolitaireCollection_4.20.13110.0_x64__8wekyb3d8bbwe)

@@ -610,7 +610,7 @@ namespace IxtaTia.Services
                 }
 
                 var results = new List<BloatwareAppInfo>();
-                var matchedPatterns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var matchedPackageNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 // 1. Обходим наш расширенный каталог
                 foreach (var cat in KnownCatalog)
@@ -644,7 +644,7 @@ namespace IxtaTia.Services
                         }
 
                         results.Add(uninstallApp);
-                        matchedPatterns.Add(found.Key);
+                        matchedPackageNames.Add(found.Key);
                     }
                 }
 
@@ -665,7 +665,7 @@ namespace IxtaTia.Services
 
                 foreach (var kvp in installedMap)
                 {
-                    if (matchedPatterns.Contains(kvp.Key)) continue;
+                    if (matchedPackageNames.Contains(kvp.Key)) continue;
                     if (ignoredPrefixes.Any(pfx => kvp.Key.StartsWith(pfx, StringComparison.OrdinalIgnoreCase))) continue;
 
                     // Скрываем пакеты-расширения (имена, оканчивающиеся на Extension / Extensions)
@@ -714,7 +714,7 @@ namespace IxtaTia.Services
                     });
                 }
 
-                return results.OrderBy(x => (int)x.Category).ThenBy(x => x.Name).ToList();
+                return results.OrderBy(x => x.Category).ThenBy(x => x.Name).ToList();
             });
         }
 
@@ -963,9 +963,9 @@ namespace IxtaTia.Services
                         sb.AppendLine("    foreach ($e in $err) { Write-Output \"MZ_ERR:$e\" }");
                         sb.AppendLine("}");
 
-                        var playResult = await ExecutePowerShellWithLiveProgressAsync(sb.ToString(), msg => ReportProgress(msg, false));
-                        var psErrors = playResult.Errors;
-                        var status = playResult.Status;
+                        var psResult = await ExecutePowerShellWithLiveProgressAsync(sb.ToString(), msg => ReportProgress(msg, false));
+                        var psErrors = psResult.Errors;
+                        var status = psResult.Status;
 
                         if (status == "REMOVED_OK")
                         {
@@ -1105,10 +1105,10 @@ namespace IxtaTia.Services
                 }
 
                 using var key64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                using var subKey64 = key64.OpenSubKey(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\Microsoft Edge");
-                if (subKey64 != null)
+                using var subKeyWow64 = key64.OpenSubKey(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\Microsoft Edge");
+                if (subKeyWow64 != null)
                 {
-                    string installPath = subKey64.GetValue("InstallLocation") as string;
+                    string installPath = subKeyWow64.GetValue("InstallLocation") as string;
                     if (!string.IsNullOrEmpty(installPath))
                     {
                         string exe = Path.Combine(installPath, "msedge.exe");
@@ -1280,9 +1280,9 @@ namespace IxtaTia.Services
                 sb.AppendLine("    Write-Output 'MZ_STATUS:STILL_PRESENT'");
                 sb.AppendLine("}");
 
-                var result_pwsh = await ExecutePowerShellWithLiveProgressAsync(sb.ToString(), msg => Report(msg), timeoutSeconds: 600); // setup.exe, takeown /r и icacls /t идут минутами
-                var psErrors = result_pwsh.Errors;
-                var status = result_pwsh.Status;
+                var psResult = await ExecutePowerShellWithLiveProgressAsync(sb.ToString(), msg => Report(msg), timeoutSeconds: 600); // setup.exe, takeown /r и icacls /t идут минутами
+                var psErrors = psResult.Errors;
+                var status = psResult.Status;
 
                 if (status == "REMOVED_OK")
                 {
