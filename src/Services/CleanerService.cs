@@ -92,7 +92,7 @@ namespace IxtaTia.Services
             new CleanerCategoryItem { CategoryType = CleanerCategoryType.GameLaunchersCache, Title = "Кэш игровых лаунчеров", Description = "Очистка веб-кэша Steam, Epic Games Launcher и Ubisoft Connect (не сбрасывает авторизацию).", Icon = Wpf.Ui.Controls.SymbolRegular.ShareScreenPerson24, IsSelected = true }
         };
 
-        // --- SCAN PHASE ---
+        // --- Анализ ---
         public async Task<List<CleanerCategoryItem>> ScanAsync(IProgress<CleanerProgress>? progress = null, CancellationToken ct = default)
         {
             return await Task.Run(() =>
@@ -264,7 +264,7 @@ namespace IxtaTia.Services
             catch (IOException) { }
         }
 
-        // --- CLEAN PHASE ---
+        // --- Очистка ---
         public async Task<long> CleanAsync(IEnumerable<CleanerCategoryItem> selectedCategories, IProgress<CleanerProgress>? progress = null, CancellationToken ct = default)
         {
             return await Task.Run(() =>
@@ -299,7 +299,7 @@ namespace IxtaTia.Services
 
                             // Messenger caches cleanup
                             string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                            string[] cleanPathsScan = new[] {
+                            string[] cachePathsToClean = new[] {
                                 Path.Combine(appData, "discord\\Cache"),
                                 Path.Combine(appData, "discord\\Code Cache"),
                                 Path.Combine(appData, "discord\\GPUCache"),
@@ -312,7 +312,7 @@ namespace IxtaTia.Services
                                 Path.Combine(appData, "Telegram Desktop\\tdata\\user_data\\cache"),
                                 Path.Combine(appData, "Telegram Desktop\\tdata\\user_data\\media_cache")
                             };
-                            foreach (var cPath in cleanPathsScan)
+                            foreach (var cPath in cachePathsToClean)
                             {
                                 if (Directory.Exists(cPath))
                                 {

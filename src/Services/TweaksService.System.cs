@@ -159,7 +159,7 @@ namespace IxtaTia.Services
             new(HKCU, ContentDeliveryKey, "SystemPaneSuggestionsEnabled", 0, 1),
             new(HKCU, ContentDeliveryKey, "SubscribedContent-338388Enabled", 0, 1),
             new(HKCU, ContentDeliveryKey, "SilentInstalledAppsEnabled", 0, 1),
-            new(HKCU, @"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "Start_IrisRecommendations", 0, null)
+            new(HKCU, ExplorerAdvancedKey, "Start_IrisRecommendations", 0, null)
         };
 
         // Виджеты Windows 11 и «Новости и интересы» Windows 10 (политики; по умолчанию их нет)

@@ -39,7 +39,7 @@ namespace IxtaTia.Services
         // Репозиторий релизов
         private const string RepoOwner = "example-owner";
         private const string RepoName = "GARTALIN-Optimizer-Releases";
-        private const string ApiUrl = "https://api.github.com/repos/example-owner/GARTALIN-Optimizer-Releases/releases/latest";
+        private const string ApiUrl = $"https://api.github.com/repos/{RepoOwner}/{RepoName}/releases/latest";
 
         private static readonly HttpClient _httpClient;
 

@@ -255,9 +255,9 @@ public partial class NetworkPage : Page
         confirm.PrimaryButtonText = "Применить";
         confirm.CloseButtonText = "Отмена";
 
-        var isConfirmed = await confirm.ShowDialogAsync();
+        var dialogResult = await confirm.ShowDialogAsync();
 
-        if (isConfirmed != Wpf.Ui.Controls.MessageBoxResult.Primary) return;
+        if (dialogResult != Wpf.Ui.Controls.MessageBoxResult.Primary) return;
 
         var result = await _networkService.ApplyDnsAsync(_selectedAdapter.Name, preset);
         
@@ -283,9 +283,9 @@ public partial class NetworkPage : Page
         confirm.PrimaryButtonText = "Выполнить сброс";
         confirm.CloseButtonText = "Отмена";
 
-        var isConfirmed = await confirm.ShowDialogAsync();
+        var dialogResult = await confirm.ShowDialogAsync();
 
-        if (isConfirmed != Wpf.Ui.Controls.MessageBoxResult.Primary) return;
+        if (dialogResult != Wpf.Ui.Controls.MessageBoxResult.Primary) return;
 
         var result = await _tweaksService.ResetNetworkStackAsync();
         await LoadNetworkDataAsync();
