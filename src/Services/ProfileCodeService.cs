@@ -52,8 +52,8 @@ namespace IxtaTia.Services
             header[0] = (byte)((schemaVersion & 0x0F) << 4);
 
             // Заполняем биты 4..47 твиками (первые 44 твика)
-            int count48 = Math.Min(TweakIds.Count, 44);
-            for (int i = 0; i < count48; i++)
+            int headerTweakCount = Math.Min(TweakIds.Count, 44);
+            for (int i = 0; i < headerTweakCount; i++)
             {
                 string id = TweakIds[i];
                 bool isEnabled = tweakStates.TryGetValue(id, out bool val) && val;
@@ -161,8 +161,8 @@ namespace IxtaTia.Services
             result.SchemaVersion = version;
 
             // Декодируем 44 состояния твиков из 48 бит header
-            int count48 = Math.Min(TweakIds.Count, 44);
-            for (int i = 0; i < count48; i++)
+            int headerTweakCount = Math.Min(TweakIds.Count, 44);
+            for (int i = 0; i < headerTweakCount; i++)
             {
                 int bitPos = 4 + i;
                 int byteIdx = bitPos / 8;

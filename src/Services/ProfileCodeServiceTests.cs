@@ -30,7 +30,7 @@ namespace IxtaTia.Services
             if (!decoded.Success) throw new Exception("TestEncodeDecodeRoundtrip_AllTrue failed: " + decoded.ErrorMessage);
             foreach (var id in ProfileCodeService.TweakIds)
             {
-                if (!decoded.Tweaks.TryGetValue(id, out bool val) || val != true)
+                if (!decoded.Tweaks.TryGetValue(id, out bool val) || !val)
                     throw new Exception($"TestEncodeDecodeRoundtrip_AllTrue failed: tweak '{id}' expected true, got false.");
             }
         }
@@ -49,7 +49,7 @@ namespace IxtaTia.Services
             if (!decoded.Success) throw new Exception("TestEncodeDecodeRoundtrip_AllFalse failed: " + decoded.ErrorMessage);
             foreach (var id in ProfileCodeService.TweakIds)
             {
-                if (!decoded.Tweaks.TryGetValue(id, out bool val) || val != false)
+                if (!decoded.Tweaks.TryGetValue(id, out bool val) || val)
                     throw new Exception($"TestEncodeDecodeRoundtrip_AllFalse failed: tweak '{id}' expected false, got true.");
             }
         }

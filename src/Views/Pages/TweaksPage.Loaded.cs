@@ -13,7 +13,7 @@ namespace IxtaTia.Views.Pages
 {
     public partial class TweaksPage
     {
-        // —  загрузки страницы
+        // —  Обработка загрузки страницы
 
         private async void OnPageLoaded(object sender, RoutedEventArgs e)
         {
@@ -97,7 +97,7 @@ namespace IxtaTia.Views.Pages
             }
         }
 
-        // —  скролла
+        // —  Обработка скролла
 
         private static DependencyObject? GetParentSafe(DependencyObject child)
         {
@@ -179,7 +179,7 @@ namespace IxtaTia.Views.Pages
             }
         }
 
-        // —  сводке подтверждения
+        // —  Переход к сводке подтверждения
 
         private async void OnApplyChangesClick(object sender, RoutedEventArgs e)
         {
@@ -248,7 +248,7 @@ namespace IxtaTia.Views.Pages
                 headerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 headerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-                var icon1 = new SymbolIcon
+                var headerIcon = new SymbolIcon
                 {
                     Symbol = group.Key.CategoryIcon,
                     FontSize = 18,
@@ -256,14 +256,14 @@ namespace IxtaTia.Views.Pages
                     Foreground = (System.Windows.Media.Brush?)System.Windows.Application.Current.FindResource("AccentTextFillColorPrimaryBrush"),
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                Grid.SetColumn(icon1, 0);
+                Grid.SetColumn(headerIcon, 0);
 
                 var stackText = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
                 stackText.Children.Add(new System.Windows.Controls.TextBlock { Text = group.Key.Category, FontWeight = FontWeights.SemiBold, Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 255, 255)), VerticalAlignment = VerticalAlignment.Center });
                 stackText.Children.Add(new System.Windows.Controls.TextBlock { Text = $" ({group.Count()})", Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(208, 208, 208)), Margin = new Thickness(4, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
                 Grid.SetColumn(stackText, 1);
 
-                headerGrid.Children.Add(icon1);
+                headerGrid.Children.Add(headerIcon);
                 headerGrid.Children.Add(stackText);
 
                 var expander = new CardExpander
@@ -482,7 +482,7 @@ namespace IxtaTia.Views.Pages
                 TxtTimerMinMs.Text = $"{info.MinMs:F4} ms";
                 TxtTimerMaxMs.Text = $"{info.MaxMs:F4} ms";
 
-                // Приблизительный расчет частоты таймера (опрошно 1000 / ms = Hz)
+                // Приблизительный расчет частоты таймера (1000 / ms = Hz)
                 double freq = info.CurrentMs > 0 ? 1000.0 / info.CurrentMs : 64.0;
                 TxtTimerFrequency.Text = $"{Math.Round(freq):N0} Hz";
 
@@ -599,7 +599,7 @@ namespace IxtaTia.Views.Pages
             UpdateAutorunUI();
         }
 
-        // —  профиля: экспорт / импорт
+        // —  Код профиля: экспорт / импорт
 
         private async void OnExportCodeClick(object sender, RoutedEventArgs e)
         {
@@ -607,7 +607,7 @@ namespace IxtaTia.Views.Pages
             foreach (var def in _tweakDefinitions)
                 tweakStates[def.Id] = def.Toggle.IsChecked == true;
 
-            var code = ProfileCodeService.Encode(tweakStates, 1);
+            var code = ProfileCodeService.Encode(tweakStates, ProfileCodeService.CurrentSchemaVersion);
             _logService.LogSuccess($"[Профиль] Конфигурация твиков экспортирована в код {code}.");
             bool copied = true;
             try { Clipboard.SetText(code); } catch (Exception ex) { copied = false; LogService.LogError(ex); }
@@ -695,7 +695,6 @@ namespace IxtaTia.Views.Pages
 
             dialog.Content = panel;
 
-            Wpf.Ui.Controls.ContentDialogResult result = Wpf.Ui.Controls.ContentDialogResult.None;
             ProfileDecodeResult? currentDecodeResult = null;
 
             void UpdateDiff(string input)
@@ -816,7 +815,7 @@ namespace IxtaTia.Views.Pages
 
             UpdateDiff(txtCode.Text);
 
-            result = await dialog.ShowAsync();
+            var result = await dialog.ShowAsync();
             if (result == Wpf.Ui.Controls.ContentDialogResult.Primary && currentDecodeResult != null)
             {
                 _isLoadingStates = true;

@@ -71,7 +71,7 @@ namespace IxtaTia.Views.Pages
                 RevertAction = () => _tweaksService.RevertMouseAccelerationTweakAsync()
             });
 
-            // —  обновления драйверов
+            // —  Отключение обновления драйверов
             _tweakDefinitions.Add(new TweakItemDefinition
             {
                 Toggle = ToggleDriverUpdate,
@@ -83,7 +83,7 @@ namespace IxtaTia.Views.Pages
                 RevertAction = () => _tweaksService.RevertDriverUpdateTweakAsync()
             });
 
-            // —  уведомлений
+            // —  Отключение уведомлений
             _tweakDefinitions.Add(new TweakItemDefinition
             {
                 Toggle = ToggleNotifications,
@@ -95,7 +95,7 @@ namespace IxtaTia.Views.Pages
                 RevertAction = () => _tweaksService.RevertNotificationsTweakAsync()
             });
 
-            // —  автообновления Store
+            // —  Отключение автообновления Store
             _tweakDefinitions.Add(new TweakItemDefinition
             {
                 Toggle = ToggleStoreAutoUpdate,
@@ -119,7 +119,7 @@ namespace IxtaTia.Views.Pages
                 RevertAction = () => _tweaksService.RevertGameBarTweakAsync()
             });
 
-            // —  доставки обновлений
+            // —  Отключение доставки обновлений
             _tweakDefinitions.Add(new TweakItemDefinition
             {
                 Toggle = ToggleDeliveryOptimization,
@@ -131,7 +131,7 @@ namespace IxtaTia.Views.Pages
                 RevertAction = () => _tweaksService.RevertDeliveryOptimizationTweakAsync()
             });
 
-            // —  фоновой работы Edge
+            // —  Отключение фоновой работы Edge
             _tweakDefinitions.Add(new TweakItemDefinition
             {
                 Toggle = ToggleEdgeBackground,
@@ -143,7 +143,7 @@ namespace IxtaTia.Views.Pages
                 RevertAction = () => _tweaksService.RevertEdgeBackgroundTweakAsync()
             });
 
-            // —  интеграции OneDrive
+            // —  Отключение интеграции OneDrive
             _tweakDefinitions.Add(new TweakItemDefinition
             {
                 Toggle = ToggleOneDrive,
@@ -227,7 +227,7 @@ namespace IxtaTia.Views.Pages
                 RevertAction = () => _tweaksService.RevertWindowedGamesOptimizationTweakAsync()
             });
 
-            // —  Центра безопасности
+            // —  Отключение уведомлений Центра безопасности
             _tweakDefinitions.Add(new TweakItemDefinition
             {
                 Toggle = ToggleSecurityCenterNotifications,
@@ -310,7 +310,7 @@ namespace IxtaTia.Views.Pages
                 RevertAction = () => _tweaksService.RevertStartAdsTweakAsync()
             });
 
-            // —  Виджетов
+            // —  Отключение виджетов
             _tweakDefinitions.Add(new TweakItemDefinition
             {
                 Toggle = ToggleWidgets,
@@ -322,7 +322,7 @@ namespace IxtaTia.Views.Pages
                 RevertAction = () => _tweaksService.RevertWidgetsTweakAsync()
             });
 
-            // —  залипания клавиш
+            // —  Отключение залипания клавиш
             _tweakDefinitions.Add(new TweakItemDefinition
             {
                 Toggle = ToggleStickyKeys,
@@ -334,7 +334,7 @@ namespace IxtaTia.Views.Pages
                 RevertAction = () => _tweaksService.RevertStickyKeysTweakAsync()
             });
 
-            // —  Photo Viewer возврат
+            // —  Возврат Photo Viewer
             _tweakDefinitions.Add(new TweakItemDefinition
             {
                 Toggle = TogglePhotoViewer,
@@ -358,7 +358,7 @@ namespace IxtaTia.Views.Pages
                 RevertAction = () => _tweaksService.RevertTakeOwnershipTweakAsync()
             });
 
-            // —  возврат классического контекстного меню
+            // —  Возврат классического контекстного меню
             _tweakDefinitions.Add(new TweakItemDefinition
             {
                 Toggle = ToggleClassicContextMenu,
@@ -441,7 +441,7 @@ namespace IxtaTia.Views.Pages
                 RevertAction = () => _tweaksService.SetBalancedPowerPlan()
             });
 
-            // —  Гибернации
+            // —  Отключение гибернации
             _tweakDefinitions.Add(new TweakItemDefinition
             {
                 Toggle = ToggleHibernation,
@@ -489,7 +489,7 @@ namespace IxtaTia.Views.Pages
                 RevertAction = () => _tweaksService.RevertMaintenanceWakeUpTweakAsync()
             });
 
-            // —  телеметрии
+            // —  Отключение телеметрии
             _tweakDefinitions.Add(new TweakItemDefinition
             {
                 Toggle = ToggleTelemetryPrivacy,
@@ -548,7 +548,7 @@ namespace IxtaTia.Views.Pages
                 RevertAction = () => _tweaksService.RevertFeedbackPrivacy()
             });
 
-            // —  задач
+            // —  Отключение задач телеметрии
             _tweakDefinitions.Add(new TweakItemDefinition
             {
                 Toggle = ToggleScheduledTasksTelemetry,
