@@ -5,7 +5,7 @@ namespace IxtaTia.Tests
 {
     public class ProfileCodeTests
     {
-        // Задача --test: встроенные проверки кода профиля проходят целиком
+        // Ключ запуска --test: встроенные проверки кода профиля проходят целиком
         [Fact]
         public void BuiltInProfileCodeChecksPass()
         {
